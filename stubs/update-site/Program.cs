@@ -20,7 +20,9 @@ if (!File.Exists("keys/signing.pem"))
     File.WriteAllText("keys/signing.pem", signing.ExportRSAPrivateKeyPem());
     File.WriteAllText("keys/public.xml", signing.ToXmlString(false));
     using var tls = RSA.Create(2048);
-    var request = new CertificateRequest("CN=localhost", tls, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+    // A subject of its own: cert-sync files certificates by subject, so a new one would replace an
+    // older site's and then be removed with it.
+    var request = new CertificateRequest("CN=localhost, OU=update site " + DateTime.UtcNow.Ticks, tls, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
     var names = new SubjectAlternativeNameBuilder();
     names.AddDnsName("localhost");
     names.AddIpAddress(IPAddress.Loopback);
