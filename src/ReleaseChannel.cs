@@ -128,7 +128,7 @@ internal sealed class ReleaseChannel
             rsa.FromXmlString(publicKey);
             // The signature is checked before any JSON is parsed, so unsigned content never
             // reaches the serializer.
-            if (!rsa.VerifyData(body, (object)CryptoConfig.MapNameToOID("SHA256"), signature))
+            if (!rsa.VerifyData(body, CryptoConfig.MapNameToOID("SHA256"), signature))
             {
                 throw new InvalidDataException("The update manifest signature is invalid.");
             }
